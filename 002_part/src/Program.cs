@@ -67,7 +67,7 @@ class Program : ApplicationContext {
             stItems[key] = item;
             miMy.DropDownItems.Add(item);
         }
-        menu.Items.AddRange(new ToolStripItem[] { miStatus, miMy, new ToolStripSeparator(), miOpen, miHub, new ToolStripSeparator(), miPause, miSet, miInOut, miAbout, new ToolStripSeparator(), miQuit });
+        menu.Items.AddRange(new ToolStripItem[] { miStatus, miMy, new ToolStripSeparator(), miOpen, miHub, new ToolStripSeparator(), miPause, miAuto, miSet, miInOut, miAbout, new ToolStripSeparator(), miQuit });
         menu.Opening += delegate {
             miInOut.Text = Cfg.Get("token","") == "" ? "Anmelden …" : "Abmelden (" + Cfg.Get("name","") + ")";
             miMy.Enabled = Cfg.Get("token","") != "";
