@@ -5,11 +5,12 @@ using Xunit;
 
 public class CoreTests
 {
-    /// <summary>Points Cfg at a new temporary folder and empties it, never at the user's own.</summary>
+    /// <summary>Points Cfg at a new, empty temporary folder, never at the user's own.</summary>
     public static string TempCfg()
     {
         string d = Path.Combine(Path.GetTempPath(), "fonbook-test-" + Path.GetRandomFileName());
         Cfg.Dir = d; Cfg.File = Path.Combine(d, "melder.ini"); Cfg.V.Clear();
+        Directory.CreateDirectory(d);
         return d;
     }
 
@@ -35,7 +36,7 @@ public class CoreTests
     [Fact]
     public void CfgLoadSkipsLinesWithoutKeyAndLastRepeatWins()
     {
-        TempCfg(); Directory.CreateDirectory(Cfg.Dir);
+        TempCfg();
         File.WriteAllText(Cfg.File, "=leer\r\nohne Gleichheitszeichen\r\n server = a \r\nserver=b\r\nname=\r\n");
         Cfg.Load();
         Assert.Equal(2, Cfg.V.Count);
