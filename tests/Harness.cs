@@ -21,8 +21,8 @@ static class H
     static H()
     {
         Environment.SetEnvironmentVariable("ProgramFiles", Stubs); // where the Melder finds the browser stand-in
-        var t = ui = new Thread(delegate () { foreach (Action a in work.GetConsumingEnumerable()) a(); });
-        t.IsBackground = true; t.SetApartmentState(ApartmentState.STA); t.Start();
+        ui = new Thread(delegate () { foreach (Action a in work.GetConsumingEnumerable()) a(); });
+        ui.IsBackground = true; ui.SetApartmentState(ApartmentState.STA); ui.Start();
     }
     static string FindStubs()
     {
@@ -48,7 +48,6 @@ static class H
         DateTime end = DateTime.Now.AddMilliseconds(ms);
         while (!until()) { Assert.True(DateTime.Now < end, "timed out"); if (Thread.CurrentThread == ui) Application.DoEvents(); Thread.Sleep(20); }
     }
-    public static void Wait(int ms) { DateTime end = DateTime.Now.AddMilliseconds(ms); Pump(() => DateTime.Now >= end, ms + 1000); }
 
     /// <summary>Acts on the next modal dialog of type T once it shows (from a timer inside its loop);
     /// the act must end the dialog.</summary>
