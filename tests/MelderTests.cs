@@ -30,13 +30,14 @@ public class MelderTests : IDisposable
         try { Directory.Delete(Cfg.Dir, true); } catch { }
     }
 
-    /// <summary>Starts the Melder as Program does, signed in as max unless told otherwise.</summary>
-    void Start(bool signedIn = true)
+    /// <summary>Starts the Melder as Program does, from the settings in Cfg.V.</summary>
+    void Launch() { Cfg.Save(); p = (Program)Activator.CreateInstance(typeof(Program), true); }
+    /// <summary>Starts the Melder signed in as max and waits for its stream.</summary>
+    void Start()
     {
-        if (signedIn) { Cfg.V["token"] = S.Login(); Cfg.V["name"] = "Max Mustermann"; }
-        Cfg.Save();
-        p = (Program)Activator.CreateInstance(typeof(Program), true);
-        if (signedIn) H.Pump(() => Status.StartsWith("Verbunden als"));
+        Cfg.V["token"] = S.Login(); Cfg.V["name"] = "Max Mustermann";
+        Launch();
+        H.Pump(() => Status.StartsWith("Verbunden als"));
     }
     NotifyIcon Tray { get { return H.Get<NotifyIcon>(p, "tray"); } }
     string Status { get { return H.Get<ToolStripMenuItem>(p, "miStatus").Text; } }
@@ -96,7 +97,7 @@ public class MelderTests : IDisposable
                 f.Pw.Text = "geheim"; ((Button)f.AcceptButton).PerformClick();
             });
             Cfg.V.Remove("server");
-            Start(false);
+            Launch();
             H.Pump(() => Status.StartsWith("Verbunden als Max Mustermann"));
             Assert.Equal("FonBook Melder ist aktiv", Tray.BalloonTipTitle);
             Assert.True(IsAuto);
@@ -182,8 +183,8 @@ public class MelderTests : IDisposable
     {
         H.Ui(delegate {
             Cfg.V["server"] = "http://localhost:1";
-            Cfg.V["token"] = S.Login(); Cfg.Save();
-            p = (Program)Activator.CreateInstance(typeof(Program), true);
+            Cfg.V["token"] = S.Login();
+            Launch();
             H.Pump(() => Status.StartsWith("Keine Verbindung"));
             Cfg.V["server"] = S.Url;
             H.Pump(() => Tray.BalloonTipText == "Wieder mit FonBook verbunden.", 8000);
@@ -195,9 +196,9 @@ public class MelderTests : IDisposable
     {
         bool asked = false;
         H.Ui(delegate {
-            Cfg.V["token"] = "unbekannt"; Cfg.Save();
+            Cfg.V["token"] = "unbekannt";
             H.OnModal<LoginForm>(f => { asked = true; f.CancelButton.PerformClick(); });
-            p = (Program)Activator.CreateInstance(typeof(Program), true);
+            Launch();
             H.Pump(() => asked);
         });
         Assert.Equal("", Cfg.Get("token", "x"));
