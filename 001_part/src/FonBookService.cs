@@ -32,7 +32,7 @@ public class FonBookService : ServiceBase {
                 psi.UseShellExecute = false;
                 psi.CreateNoWindow = true;
                 DateTime st = DateTime.Now;
-                p = Process.Start(psi);
+                lock (this) { if (stopping) break; if (p != null) p.Dispose(); p = Process.Start(psi); }
                 Log("gestartet (PID " + p.Id + ")");
                 p.WaitForExit();
                 // Halt kills the process, which also ends this wait; without this check a stop
@@ -51,7 +51,7 @@ public class FonBookService : ServiceBase {
         }
     }
     void Halt() {
-        stopping = true;
+        lock (this) stopping = true;
         try { if (p != null && !p.HasExited) { p.Kill(); p.WaitForExit(5000); } } catch {}
         Log("angehalten");
     }
