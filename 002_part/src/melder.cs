@@ -195,7 +195,8 @@ internal static class Finder
             // cannot keep the process alive.
             foreach (var th in threads) th.Join(4000);
         }
-        foreach (var h in hits)
+        List<Hit> res; lock (hits) res = new List<Hit>(hits);
+        foreach (var h in res)
         {   // Name auflösen + URL zusammenbauen
             string host = h.Ip;
             if (h.Name != "" && h.Name != "localhost")
@@ -208,7 +209,7 @@ internal static class Finder
             if (h.Name == "") h.Name = h.Ip;
             h.Url = "http://" + host + ":" + h.Port;
         }
-        return hits;
+        return res;
     }
 }
 
@@ -294,6 +295,7 @@ internal class LoginForm : Form
         if (pool.Count > 1)
         {
             ContextMenuStrip m = new ContextMenuStrip();
+            m.Closed += delegate { m.BeginInvoke(new Action(m.Dispose)); };
             foreach (var h in pool)
             {
                 Finder.Hit hh = h;
@@ -307,7 +309,7 @@ internal class LoginForm : Form
     void DoLogin()
     {
         string s = Server.Text.Trim().TrimEnd('/');
-        if (s.Length > 0 && !s.StartsWith("http")) s = "http://" + s;
+        if (s.Length > 0 && !s.StartsWith("http://") && !s.StartsWith("https://")) s = "http://" + s;
         if (s.Length > 0 && s.IndexOf(':', 7) < 0) s += ":8085";          // ohne Port → FonBook-Standardport
         Server.Text = s;
         Err.Text = "Verbinde …"; Refresh();
