@@ -225,7 +225,7 @@ class Program : ApplicationContext {
 
     void Loop() {
         int wait = 3; int n = 0; bool ok = false;
-        while (!stop) {
+        while (!stop && worker == Thread.CurrentThread) {
             string srv = Cfg.Get("server",""), tok = Cfg.Get("token","");
             if (srv == "" || tok == "") return;
             try {
