@@ -198,7 +198,7 @@ class Program : ApplicationContext {
             }
             string oldTok = Cfg.Get("token",""), oldSrv = Cfg.Get("server","");
             if (oldTok != "") ThreadPool.QueueUserWorkItem(delegate { try { Post(oldSrv + "/api/melder/logout", "{\"t\":" + Json.Q(oldTok) + "}"); } catch {} });
-            Cfg.V["server"] = l.Server.Text; Cfg.V["user"] = l.User.Text.Trim(); Cfg.V["token"] = l.Token; Cfg.V["name"] = l.Name_;
+            Cfg.V["server"] = l.Server.Text; Cfg.V["user"] = l.User.Text.Trim(); Cfg.V["token"] = l.Token; Cfg.V["name"] = l.DisplayName;
             if (l.FoundName != "") Cfg.V["server_name"] = l.FoundName;
             Cfg.Save();
         }

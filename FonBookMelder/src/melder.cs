@@ -220,7 +220,7 @@ internal class LoginForm : Form
     Label Err = new Label();
     Button Find = new Button();
     Label Hint = new Label();
-    public string Token, Name_;
+    public string Token, DisplayName;
     public string FoundName = "";
     public LoginForm(string server, string user)
     {
@@ -320,7 +320,7 @@ internal class LoginForm : Form
             var m = Json.Parse(r);
             // A reply with no token counts as failure. The server's error text is shown if there
             // is one.
-            if (m.ContainsKey("token")) { Token = m["token"]; Name_ = m.ContainsKey("name") ? m["name"] : User.Text; DialogResult = DialogResult.OK; Close(); }
+            if (m.ContainsKey("token")) { Token = m["token"]; DisplayName = m.ContainsKey("name") ? m["name"] : User.Text; DialogResult = DialogResult.OK; Close(); }
             else Err.Text = m.ContainsKey("error") ? m["error"] : "Anmeldung fehlgeschlagen.";
         }
         catch (Exception ex)
