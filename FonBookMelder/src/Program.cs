@@ -41,7 +41,7 @@ class Program : ApplicationContext {
         var miHub = new ToolStripMenuItem("Anrufzentrale öffnen", null, delegate { Open("/hub"); });
         miPause = new ToolStripMenuItem("Benachrichtigungen pausieren", null, delegate {
             miPause.Checked = !miPause.Checked;
-            Cfg.V["paused"] = miPause.Checked ? "1" : "0"; Cfg.Save(); UpdateIcon(); });
+            Cfg.V["paused"] = miPause.Checked ? "1" : "0"; Cfg.Save(); UpdateTrayText(); });
         miPause.Checked = Cfg.Get("paused", "") == "1";
         miAuto = new ToolStripMenuItem("Mit Windows starten", null, delegate { SetAuto(!miAuto.Checked); });
         miAuto.Checked = IsAuto();
@@ -211,7 +211,7 @@ class Program : ApplicationContext {
     void Start() { stop = false; worker = new Thread(Loop); worker.IsBackground = true; worker.Start(); }
     void Restart() { stop = true; try { if (current != null) current.Abort(); } catch {} if (worker != null) worker.Join(3000); Start(); }
     void Status(string s) { ui.Post(delegate { miStatus.Text = s; string tt = "FonBook Melder – " + s; tray.Text = tt.Length > 63 ? tt.Substring(0, 63) : tt; }, null); }
-    void UpdateIcon() { tray.Text = miPause.Checked ? "FonBook Melder (pausiert)" : "FonBook Melder"; }
+    void UpdateTrayText() { tray.Text = miPause.Checked ? "FonBook Melder (pausiert)" : "FonBook Melder"; }
     string srvUrl(string path) { return Cfg.Get("server","") + (string.IsNullOrEmpty(path) ? "/" : path); }
     void Show(string title, string body, string url) {
         ui.Post(delegate {
