@@ -143,8 +143,7 @@ class Program : ApplicationContext {
     void Settings() {
         using (SettingsForm dlg = new SettingsForm(IsAuto())) {
             dlg.TestAction = delegate { Show("FonBook Melder – Test", "So sehen die Meldungen aus. Ein Klick darauf öffnet FonBook.", "/hub"); };
-            DialogResult dr = dlg.ShowDialog();
-            if (dr != DialogResult.OK) return;
+            if (dlg.ShowDialog() != DialogResult.OK) return;
             if (dlg.AutoStart != IsAuto()) SetAuto(dlg.AutoStart);
             if (dlg.WantLogout) Logout(true);
             else if (dlg.WantLogin) Login();
@@ -250,8 +249,7 @@ class Program : ApplicationContext {
                         if (m.TryGetValue("call_end", out ec) || m.TryGetValue("call_update", out ec)) {
                             string txt; m.TryGetValue("text", out txt);
                             bool end = m.ContainsKey("call_end");
-                            string id = ec;
-                            ui.Post(delegate { foreach (CallForm f in CallForm.Open.ToArray()) if (f.Id == id) f.Update(txt ?? (end ? "beendet" : ""), end); }, null);
+                            ui.Post(delegate { foreach (CallForm f in CallForm.Open.ToArray()) if (f.Id == ec) f.Update(txt ?? (end ? "beendet" : ""), end); }, null);
                             continue; }
                         string cid;
                         if (m.TryGetValue("consult", out cid)) { string t3, b3; m.TryGetValue("title", out t3); m.TryGetValue("body", out b3); ShowConsult(cid, t3, b3); continue; }
@@ -265,10 +263,10 @@ class Program : ApplicationContext {
                         m.TryGetValue("body", out body); m.TryGetValue("url", out urlv);
                         string cid2;
                         if (kind == "ring" && m.TryGetValue("call", out cid2) && Cfg.Get("call_popup","1") == "1") {
-                            string t2 = title, b2 = body, u2 = srvUrl(urlv);
+                            string u = srvUrl(urlv);
                             ui.Post(delegate {
                                 foreach (CallForm f in CallForm.Open.ToArray()) if (f.Id == cid2) f.Close(); // kein doppeltes Popup
-                                new CallForm(cid2, t2, b2 ?? "", u2).Show();
+                                new CallForm(cid2, title, body ?? "", u).Show();
                             }, null);
                         } else Show(title, body, urlv);
                     }
@@ -318,8 +316,8 @@ class Program : ApplicationContext {
     [STAThread]
     static void Main(string[] args) {
         if (args.Length > 0 && args[0] == "/open") {
-            Cfg.Load(); string s = Cfg.Get("server","");
-            if (s != "") { OpenFb("/"); }
+            Cfg.Load();
+            if (Cfg.Get("server","") != "") { OpenFb("/"); }
         }
         if (args.Length > 0 && args[0] == "/find") { // Diagnose: Server im Netz suchen
             foreach (Finder.Hit h in Finder.Find()) Console.WriteLine(h.Name + " | " + h.Url + " | " + h.Version + " | lan=" + h.Lan);

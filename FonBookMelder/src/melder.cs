@@ -298,8 +298,7 @@ internal class LoginForm : Form
             m.Closed += delegate { m.BeginInvoke(new Action(m.Dispose)); };
             foreach (var h in pool)
             {
-                Finder.Hit hh = h;
-                m.Items.Add(h.Name + "  –  " + h.Url + (h.Version != "" ? "  (FonBook " + h.Version + ")" : ""), null, delegate { Pick(hh); });
+                m.Items.Add(h.Name + "  –  " + h.Url + (h.Version != "" ? "  (FonBook " + h.Version + ")" : ""), null, delegate { Pick(h); });
             }
             Err.ForeColor = Color.SteelBlue; Err.Text = pool.Count + " FonBook-Server gefunden – bitte den richtigen auswählen.";
             m.Show(Find, new Point(0, Find.Height));
