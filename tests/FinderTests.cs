@@ -7,7 +7,7 @@ using System.Net.NetworkInformation;
 using System.Windows.Forms;
 using Xunit;
 
-/// <summary>JOBS.md M3: finding the server. The main stand-in (fixture) does not answer the search.</summary>
+/// <summary>Finding the server. The main stand-in (fixture) does not answer the search.</summary>
 [Collection("server")]
 public class FinderTests
 {

@@ -6,7 +6,7 @@ using System.Linq;
 using System.Windows.Forms;
 using Xunit;
 
-/// <summary>The Melder's jobs (shared/JOBS.md M1, M2, M4 to M11) against the stand-in server.</summary>
+/// <summary>The Melder's jobs, apart from finding the server, against the stand-in server.</summary>
 [Collection("server")]
 public class MelderTests : IDisposable
 {

@@ -6,7 +6,7 @@ using System.Text.RegularExpressions;
 using System.Threading;
 using Xunit;
 
-/// <summary>JOBS.md S1 and S2 through FonBookService's OnStart and OnStop, as ServiceBase calls them.
+/// <summary>The service's jobs through FonBookService's OnStart and OnStop, as ServiceBase calls them.
 /// The service reads service.cfg beside its assembly, here the tests' output folder.</summary>
 public class ServiceTests : IDisposable
 {
