@@ -252,7 +252,7 @@ class Program : ApplicationContext {
                             ui.Post(delegate { foreach (CallForm f in CallForm.Open.ToArray()) if (f.Id == ec) f.Update(txt ?? (end ? "beendet" : ""), end); }, null);
                             continue; }
                         string cid;
-                        if (m.TryGetValue("consult", out cid)) { string t3, b3; m.TryGetValue("title", out t3); m.TryGetValue("body", out b3); ShowConsult(cid, t3, b3); continue; }
+                        if (m.TryGetValue("consult", out cid)) { string ctitle, cbody; m.TryGetValue("title", out ctitle); m.TryGetValue("body", out cbody); ShowConsult(cid, ctitle, cbody); continue; }
                         if (miPause.Checked) continue;
                         string title, kind, body, urlv;
                         m.TryGetValue("title", out title); if (string.IsNullOrEmpty(title)) continue;
@@ -261,12 +261,12 @@ class Program : ApplicationContext {
                         if (kind == "missed" && Cfg.Get("n_missed","1") != "1") continue;
                         if (kind == "task" && Cfg.Get("n_task","1") != "1") continue;
                         m.TryGetValue("body", out body); m.TryGetValue("url", out urlv);
-                        string cid2;
-                        if (kind == "ring" && m.TryGetValue("call", out cid2) && Cfg.Get("call_popup","1") == "1") {
+                        string call;
+                        if (kind == "ring" && m.TryGetValue("call", out call) && Cfg.Get("call_popup","1") == "1") {
                             string u = srvUrl(urlv);
                             ui.Post(delegate {
-                                foreach (CallForm f in CallForm.Open.ToArray()) if (f.Id == cid2) f.Close(); // kein doppeltes Popup
-                                new CallForm(cid2, title, body ?? "", u).Show();
+                                foreach (CallForm f in CallForm.Open.ToArray()) if (f.Id == call) f.Close(); // kein doppeltes Popup
+                                new CallForm(call, title, body ?? "", u).Show();
                             }, null);
                         } else Show(title, body, urlv);
                     }
