@@ -22,7 +22,7 @@ public class FinderTests
     }
 
     [Fact]
-    public void M3_SearchFindsTheAnsweringServerAndWarnsWhenItIsLocalOnly()
+    public void SearchFindsTheAnsweringServerAndWarnsWhenItIsLocalOnly()
     {
         using (new StubServer("--bind 127.0.0.1 --name fonbook-pc", 8086))
         {
@@ -45,7 +45,7 @@ public class FinderTests
     }
 
     [Fact]
-    public void M3_TcpSweepFindsAServerThatDoesNotAnswerTheSearch()
+    public void TcpSweepFindsAServerThatDoesNotAnswerTheSearch()
     {
         Assert.True(NetworkInterface.GetAllNetworkInterfaces().All(n => n.NetworkInterfaceType == NetworkInterfaceType.Loopback),
             "run the tests inside a private network namespace (unshare -n), see README");
@@ -64,7 +64,7 @@ public class FinderTests
     }
 
     [Fact]
-    public void M3_SeveralHitsOfferAChoiceAndPreferLanServers()
+    public void SeveralHitsOfferAChoiceAndPreferLanServers()
     {
         var hits = new List<Finder.Hit> {
             new Finder.Hit { Name = "localhost", Url = "http://localhost:8085", Lan = true },

@@ -56,7 +56,7 @@ public class MelderTests : IDisposable
     }
 
     [Fact]
-    public void M1_StartWithoutTokenOpensSignInWithTheDefaultAddress()
+    public void StartWithoutTokenOpensSignInWithTheDefaultAddress()
     {
         string shown = null;
         H.Ui(delegate {
@@ -73,7 +73,7 @@ public class MelderTests : IDisposable
     }
 
     [Fact]
-    public void M1_StartWithTokenBuildsTheMenuAndStartsTheStream()
+    public void StartWithTokenBuildsTheMenuAndStartsTheStream()
     {
         H.Ui(delegate {
             Start();
@@ -86,7 +86,7 @@ public class MelderTests : IDisposable
     }
 
     [Fact]
-    public void M2_SignInShowsServerErrorThenStoresTokenAndOpensThePage()
+    public void SignInShowsServerErrorThenStoresTokenAndOpensThePage()
     {
         string err = null;
         H.Ui(delegate {
@@ -110,7 +110,7 @@ public class MelderTests : IDisposable
     }
 
     [Fact]
-    public void M2_UnreachableOrEmptyAddressAndCancelKeepTheOldSignIn()
+    public void UnreachableOrEmptyAddressAndCancelKeepTheOldSignIn()
     {
         var errs = new List<string>();
         H.Ui(delegate {
@@ -132,7 +132,7 @@ public class MelderTests : IDisposable
     }
 
     [Fact]
-    public void M4_MessageWithTitleShowsBalloonThatOpensItsPage()
+    public void MessageWithTitleShowsBalloonThatOpensItsPage()
     {
         H.Ui(delegate {
             Start();
@@ -144,7 +144,7 @@ public class MelderTests : IDisposable
     }
 
     [Fact]
-    public void M4_RingOpensCallPopupThatUpdatesAndClosesAfterCallEnd()
+    public void RingOpensCallPopupThatUpdatesAndClosesAfterCallEnd()
     {
         H.Ui(delegate {
             Start();
@@ -164,7 +164,7 @@ public class MelderTests : IDisposable
     }
 
     [Fact]
-    public void M4_SwitchedOffKindsAndPauseDropMessages()
+    public void SwitchedOffKindsAndPauseDropMessages()
     {
         H.Ui(delegate {
             Cfg.V["n_missed"] = "0";
@@ -179,7 +179,7 @@ public class MelderTests : IDisposable
     }
 
     [Fact]
-    public void M4_LostConnectionRetriesAndReportsTheReconnect()
+    public void LostConnectionRetriesAndReportsTheReconnect()
     {
         H.Ui(delegate {
             Cfg.V["server"] = "http://localhost:1";
@@ -192,7 +192,7 @@ public class MelderTests : IDisposable
     }
 
     [Fact]
-    public void M4_ForbiddenStreamClearsTokenAndAsksToSignIn()
+    public void ForbiddenStreamClearsTokenAndAsksToSignIn()
     {
         bool asked = false;
         H.Ui(delegate {
@@ -206,7 +206,7 @@ public class MelderTests : IDisposable
     }
 
     [Fact]
-    public void M5_ConsultAnswerReachesServerAndConsultCloseClosesIt()
+    public void ConsultAnswerReachesServerAndConsultCloseClosesIt()
     {
         H.Ui(delegate {
             Start();
@@ -226,7 +226,7 @@ public class MelderTests : IDisposable
     }
 
     [Fact]
-    public void M6_ChosenStatusReachesServerChecksItemAndShowsNote()
+    public void ChosenStatusReachesServerChecksItemAndShowsNote()
     {
         H.Ui(delegate {
             Start();
@@ -240,7 +240,7 @@ public class MelderTests : IDisposable
     }
 
     [Fact]
-    public void M6_ServerErrorShowsAsBalloon()
+    public void ServerErrorShowsAsBalloon()
     {
         H.Ui(delegate {
             Start();
@@ -252,7 +252,7 @@ public class MelderTests : IDisposable
     }
 
     [Fact]
-    public void M6_AutoInOnFirstConnectAndAutoOutOnQuit()
+    public void AutoInOnFirstConnectAndAutoOutOnQuit()
     {
         H.Ui(delegate {
             Cfg.V["auto_in"] = "1"; Cfg.V["auto_out"] = "1";
@@ -266,7 +266,7 @@ public class MelderTests : IDisposable
     }
 
     [Fact]
-    public void M7_OpenGoesThroughTheWebCodeToTheBrowser()
+    public void OpenGoesThroughTheWebCodeToTheBrowser()
     {
         H.Ui(delegate {
             Start();
@@ -277,7 +277,7 @@ public class MelderTests : IDisposable
     }
 
     [Fact]
-    public void M7_WithoutTokenThePlainPageOpens()
+    public void WithoutTokenThePlainPageOpens()
     {
         Cfg.V["token"] = "";
         H.Ui(delegate { Program.OpenFb("/hub"); BrowserEnded("/login"); });
@@ -285,7 +285,7 @@ public class MelderTests : IDisposable
     }
 
     [Fact]
-    public void M8_PauseIsKeptAndShownInTheTrayText()
+    public void PauseIsKeptAndShownInTheTrayText()
     {
         H.Ui(delegate {
             Start();
@@ -299,7 +299,7 @@ public class MelderTests : IDisposable
     }
 
     [Fact]
-    public void M9_SettingsSaveWritesIniAndCancelLeavesIt()
+    public void SettingsSaveWritesIniAndCancelLeavesIt()
     {
         H.Ui(delegate {
             Start();
@@ -322,7 +322,7 @@ public class MelderTests : IDisposable
     }
 
     [Fact]
-    public void M10_SignOutAsksThenEndsTheTokenAndStopsTheStream()
+    public void SignOutAsksThenEndsTheTokenAndStopsTheStream()
     {
         H.Ui(delegate {
             Start();
@@ -341,7 +341,7 @@ public class MelderTests : IDisposable
     }
 
     [Fact]
-    public void M11_InfoNamesTheSignInAndQuitRemovesTheIcon()
+    public void InfoNamesTheSignInAndQuitRemovesTheIcon()
     {
         string info = null;
         H.Ui(delegate {

@@ -38,7 +38,7 @@ public class ServiceTests : IDisposable
     static int Pid(string line) { return int.Parse(Regex.Match(line, @"gestartet \(PID (\d+)\)").Groups[1].Value); }
 
     [Fact]
-    public void S1_EndedProgramIsLoggedAndStartedAgain()
+    public void EndedProgramIsLoggedAndStartedAgain()
     {
         Config("sh", "-c \"exit 3\"");
         H.Call(svc, "OnStart", new object[] { new string[0] });
@@ -48,7 +48,7 @@ public class ServiceTests : IDisposable
     }
 
     [Fact]
-    public void S1_AfterMoreThanFiveQuickEndsThePauseGrowsTo60s()
+    public void AfterMoreThanFiveQuickEndsThePauseGrowsTo60s()
     {
         Config("sh", "-c \"exit 1\"");
         H.Call(svc, "OnStart", new object[] { new string[0] });
@@ -58,7 +58,7 @@ public class ServiceTests : IDisposable
     }
 
     [Fact]
-    public void S1_MissingConfigIsLoggedAndRetried()
+    public void MissingConfigIsLoggedAndRetried()
     {
         File.Delete(cfg);
         H.Call(svc, "OnStart", new object[] { new string[0] });
@@ -66,7 +66,7 @@ public class ServiceTests : IDisposable
     }
 
     [Fact]
-    public void S2_StopKillsTheProgramAndNothingRestarts()
+    public void StopKillsTheProgramAndNothingRestarts()
     {
         Config("sleep", "30");
         File.WriteAllText(log, new string('x', 1000001));
